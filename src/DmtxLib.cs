@@ -214,7 +214,8 @@ namespace DmtxLib
                     // The fill style and scale are injected into every rect, so each module is
                     // scaled about the origin together.
                     file = file.Replace(main, main + movement);
-                    // The desc holds the code type and the command joined by "_"; ReadDatamatrix
+                    // The desc holds the code type and the command joined by "_", with "&", "<"
+                    // and ">" escaped so that the XML stays whole; ReadDatamatrix
                     // splits on the first "_" only, so the type must not contain "_" while the
                     // command may.
                     string header = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\"?>" +
@@ -227,7 +228,7 @@ namespace DmtxLib
                         " id=\"svg2\">" +
                     "<defs>" + 
                         "<symbol id=\"dmtx_0001\">" + 
-                            "<desc>" + f_code_type + "_" + code + "</desc>";
+                            "<desc>" + (f_code_type + "_" + code).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;") + "</desc>";
                     // Everything before the first rect, including ZXing's own svg header, is
                     // dropped and replaced by the header built above.
                     int date_i = file.IndexOf(main);
@@ -276,7 +277,7 @@ namespace DmtxLib
                 string post_header = "</desc>";
                 int header_i = file.IndexOf(pre_header) + pre_header.Length;
                 int header_n = file.IndexOf(post_header);
-                string headerpharam_full = file.Substring(header_i, header_n - header_i);
+                string headerpharam_full = file.Substring(header_i, header_n - header_i).Replace("&lt;", "<").Replace("&gt;", ">").Replace("&amp;", "&");
                 string[] headerparam = headerpharam_full.Split(new char[] { '_' }, 2);
 
                 string type = string.Empty;
