@@ -68,32 +68,32 @@ namespace DmtxLib
             
             foreach (string item in list)
             {
-                char Code = item[0];
+                char code = item[0];
                 string value = item.Remove(0, 1);
 
                 //Comparte to envirement code
                 //for gemini or taurus
-                if (Code == CutFile.Code)
+                if (code == CutFile.Code)
                 {
                     CutFile.Value = value;
                 }
-                else if (Code == LaserParameters.Code)
+                else if (code == LaserParameters.Code)
                 {
                     LaserParameters.Value = value;
                 }
-                else if (Code == Step.Code)
+                else if (code == Step.Code)
                 {
                     Step.Value = value;
                 }
-                else if (Code == MediaWidth.Code)
+                else if (code == MediaWidth.Code)
                 {
                     MediaWidth.Value = value;
                 }
-                else if (Code == WorkingMode.Code)
+                else if (code == WorkingMode.Code)
                 {
                     WorkingMode.Value = value;
                 }
-                else if (Code == CopiesToDo.Code)
+                else if (code == CopiesToDo.Code)
                 {
                     CopiesToDo.Value = value;
                 }
@@ -184,19 +184,19 @@ namespace DmtxLib
                     #region Scale image to dpi
                     //leer el valor del codigo svg
                     int pos = file.IndexOf("<svg");
-                    string svg = "viewBox=\"0 0 ";
+                    string view_box = "viewBox=\"0 0 ";
                     // The SVG from ZXing is assumed to carry a square viewBox "0 0 N N"; N is read
                     // as the symbol size in dots.
-                    int val = file.IndexOf(svg, pos) + svg.Length;
-                    int val2 = file.IndexOf(" ", val);
-                    int size_dots = Convert.ToInt32(file.Substring(val, val2 - val));
+                    int size_i = file.IndexOf(view_box, pos) + view_box.Length;
+                    int size_n = file.IndexOf(" ", size_i);
+                    int size_dots = Convert.ToInt32(file.Substring(size_i, size_n - size_i));
                     //pasar a milimetros
                     double mm = (((size_dots * 25.4) / f_DeviceDpi));
                     //identificar cuantos milimetros y decimas
-                    double ism = Math.Round((10 / mm), 3);//la escala para llegar a 10mm
-                    ism *= 0.786;
+                    double scale = Math.Round((10 / mm), 3);//la escala para llegar a 10mm
+                    scale *= 0.786;
                     //queda mejor si respetamos su proporcion
-                    string str_scale = ism.ToString().Replace(',', '.');
+                    string str_scale = scale.ToString().Replace(',', '.');
                     int dot_i = str_scale.IndexOf('.');
                     // If ToString gives no point (a whole number), dot_i is -1; the length test
                     // then fails only for short strings, so whole-number scales of four or more
@@ -208,12 +208,12 @@ namespace DmtxLib
                     #endregion
                     #region Save File .Dmtx
                     //hacer el archivo desde el inicio
-                    int final_size = (int)( size_dots * ism ) + 1;
-                    string movement = "style=\"fill:#000000;fill-opacity:1;stroke:none\" transform=\"scale(" + str_scale + ")\" ";
-                    string main = "<rect ";
+                    int final_size = (int)( size_dots * scale ) + 1;
+                    string rect_style = "style=\"fill:#000000;fill-opacity:1;stroke:none\" transform=\"scale(" + str_scale + ")\" ";
+                    string rect = "<rect ";
                     // The fill style and scale are injected into every rect, so each module is
                     // scaled about the origin together.
-                    file = file.Replace(main, main + movement);
+                    file = file.Replace(rect, rect + rect_style);
                     // The desc holds the code type and the command joined by "_", with "&", "<"
                     // and ">" escaped so that the XML stays whole; ReadDatamatrix
                     // splits on the first "_" only, so the type must not contain "_" while the
@@ -231,8 +231,8 @@ namespace DmtxLib
                             "<desc>" + (f_code_type + "_" + code).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;") + "</desc>";
                     // Everything before the first rect, including ZXing's own svg header, is
                     // dropped and replaced by the header built above.
-                    int date_i = file.IndexOf(main);
-                    file = file.Remove(0, date_i);
+                    int rect_i = file.IndexOf(rect);
+                    file = file.Remove(0, rect_i);
                     file = file.Insert(0, header);
                     int final_i = file.IndexOf("</svg>");
                     file = file.Insert(final_i, "</symbol></defs>" + 
@@ -277,8 +277,8 @@ namespace DmtxLib
                 string post_header = "</desc>";
                 int header_i = file.IndexOf(pre_header) + pre_header.Length;
                 int header_n = file.IndexOf(post_header);
-                string headerpharam_full = file.Substring(header_i, header_n - header_i).Replace("&lt;", "<").Replace("&gt;", ">").Replace("&amp;", "&");
-                string[] headerparam = headerpharam_full.Split(new char[] { '_' }, 2);
+                string headerparam_full = file.Substring(header_i, header_n - header_i).Replace("&lt;", "<").Replace("&gt;", ">").Replace("&amp;", "&");
+                string[] headerparam = headerparam_full.Split(new char[] { '_' }, 2);
 
                 string type = string.Empty;
                 string code = string.Empty;
